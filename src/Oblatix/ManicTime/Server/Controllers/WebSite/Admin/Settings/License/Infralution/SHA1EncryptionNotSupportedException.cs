@@ -1,0 +1,25 @@
+using System;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License.Infralution
+{
+
+    /// <summary>
+    /// Raised when license data uses SHA1 encryption, which is not supported. The constructors
+    /// follow the usual exception pattern.
+    /// </summary>
+    public class SHA1EncryptionNotSupportedException : Exception
+    {
+
+        public SHA1EncryptionNotSupportedException()
+        {
+        }
+
+        public SHA1EncryptionNotSupportedException(string message) : base(message)
+        {
+        }
+
+        public SHA1EncryptionNotSupportedException(string message, Exception inner) : base(message, inner)
+        {
+        }
+    }
+}

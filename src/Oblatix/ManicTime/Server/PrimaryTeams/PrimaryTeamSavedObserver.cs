@@ -1,0 +1,46 @@
+using System.Reactive.Linq;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Teams;
+
+namespace Oblatix.ManicTime.Server.PrimaryTeams;
+
+public class PrimaryTeamSavedObserver
+{
+    private readonly IObservable<TeamSaved> _teamSavedObservable;
+    private readonly PrimaryTeamUpdaterScheduler _primaryTeamUpdaterScheduler;
+    private IDisposable _subscription;
+
+    public PrimaryTeamSavedObserver(
+        IObservable<TeamSaved> teamSavedObservable,
+        PrimaryTeamUpdaterScheduler primaryTeamUpdaterScheduler)
+    {
+        _teamSavedObservable = teamSavedObservable;
+        _primaryTeamUpdaterScheduler = primaryTeamUpdaterScheduler;
+    }
+
+    /// <summary>
+    /// Calling Start twice keeps the first subscription.
+    /// </summary>
+    public void Start()
+    {
+        if (_subscription != null)
+        {
+            return;
+        }
+        
+        // Handling moves to the task pool so the saving thread is not held up; each save asks for
+        // an update one second later.
+        _subscription = _teamSavedObservable
+            .ObserveOn(Schedulers.TaskPool)
+            .Subscribe(a =>
+            {
+                _primaryTeamUpdaterScheduler.Schedule(TimeSpan.FromSeconds(1));
+            });
+    }
+
+    public void Stop()
+    {
+        _subscription?.Dispose();
+        _subscription = null;
+    }
+}

@@ -1,0 +1,21 @@
+using Oblatix.ManicTime.Shared.Screenshots.Storage.Entities;
+
+namespace Oblatix.ManicTime.Server.Screenshots;
+
+public static class ScreenshotListUpdateStateHelper
+{
+    /// <summary>
+    /// Keeps the time range and previous timestamp of the existing state, but assigns a new GUID
+    /// timestamp.
+    /// </summary>
+    public static ScreenshotListUpdateState CreateFromExisting(
+        this ScreenshotListUpdateState existingState,
+        Dictionary<ScreenshotKey, ScreenshotListUpdateStateEntry> newData)
+        => existingState with { Data = newData, Timestamp = Guid.NewGuid().ToString() };
+
+    public static ScreenshotListUpdateState CreateNew(
+        Dictionary<ScreenshotKey, ScreenshotListUpdateStateEntry> newData,
+        DateTimeOffset fromTime,
+        DateTimeOffset toTime)
+        => new(newData, Guid.NewGuid().ToString(), null, fromTime, toTime);
+}
