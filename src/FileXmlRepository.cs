@@ -48,12 +48,13 @@ internal class FileXmlRepository : IXmlRepository
         if (element == null)
             throw new ArgumentNullException(nameof(element));
 
-        // The name becomes the file name, so only letters and digits are allowed; this keeps
-        // separators and dots out of the path and the file inside the Protection directory.
-        if (string.IsNullOrEmpty(friendlyName) || !friendlyName.All(x => char.IsLetter(x) || char.IsDigit(x)))
+        // The name becomes the file name, so only letters, digits and dashes are allowed (data
+        // protection names each key key-<guid>); this keeps separators and dots out of the path and
+        // the file inside the Protection directory.
+        if (string.IsNullOrEmpty(friendlyName) || !friendlyName.All(x => char.IsLetter(x) || char.IsDigit(x) || x == '-'))
         {
             throw new InvalidOperationException("Generated secret identifier has invalid name: " + friendlyName +
-                                                ". It should contain letters and/or digits only");
+                                                ". It should contain letters, digits and/or dashes only");
         }
 
         var dataDir = this.InDataDir();

@@ -122,6 +122,8 @@ public class WebHostController
             _serviceProvider = AutofacConfiguratorFactory
                 .Create(_appSettings, startupArguments, _runtimeContext)
                 .Configure();
+            _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
+            _startupServiceController.StartAllServicesAsync(CancellationToken.None).GetAwaiter().GetResult();
 
             _webHost = _serviceProvider.GetRequiredService<IWebHost>();
             _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
@@ -143,6 +145,12 @@ public class WebHostController
             }
         }
     }
+
+    /// <summary>
+    /// Starts the server with the process's own arguments; the Windows service calls it.
+    /// </summary>
+    public void Start(CancellationToken cancellationToken) =>
+        Initialize<Startup>(ServerStartupArguments.Parse(Environment.GetCommandLineArgs()[1..]), [], start: true);
 
     public void Shutdown()
     {

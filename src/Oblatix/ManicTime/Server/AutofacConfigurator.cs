@@ -1,0 +1,61 @@
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Server.Database;
+using Oblatix.ManicTime.Server.Host;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Passwords;
+using Oblatix.ManicTime.Shared.Runtime;
+using Oblatix.ManicTime.Shared.Security;
+using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server;
+
+/// <summary>
+/// Registers every part of the server in one Autofac container.
+/// </summary>
+public class AutofacConfigurator
+{
+    private readonly GlobalAppSettings _settings;
+    private readonly ServerStartupArguments _arguments;
+    private readonly ServerRuntimeContext _context;
+
+    public AutofacConfigurator(GlobalAppSettings settings, ServerStartupArguments arguments, ServerRuntimeContext context)
+    {
+        _settings = settings;
+        _arguments = arguments;
+        _context = context;
+    }
+
+    public IServiceProvider Configure()
+    {
+        var services = new ServiceCollection();
+        services.AddLogging(logging =>
+        {
+            if (ApplicationLog.Writer != null)
+                logging.AddProvider(ApplicationLog.Writer);
+        });
+        services.AddHttpContextAccessor();
+
+        var builder = new ContainerBuilder();
+        builder.Populate(services);
+        builder.RegisterInstance(_settings);
+        builder.Register(_ => _settings.GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
+        builder.RegisterInstance(_arguments);
+        builder.RegisterInstance(_context);
+        builder.RegisterInstance(_context.TimeProvider).As<TimeProvider>();
+
+        builder.RegisterType<ServerDatabase>().SingleInstance();
+        builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+        builder.RegisterType<PasswordHasher>().SingleInstance();
+        builder.RegisterType<HttpContextAuthorizationTokenAccessor>().As<IAuthorizationTokenAccessor>().SingleInstance();
+
+        builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
+        builder.RegisterType<StartupServiceController>().SingleInstance();
+        builder.RegisterType<KestrelWebHost>().As<IWebHost>().SingleInstance();
+
+        return new AutofacServiceProvider(builder.Build());
+    }
+}
