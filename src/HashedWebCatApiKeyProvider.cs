@@ -35,13 +35,13 @@ internal class HashedWebCatApiKeyProvider : IWebCatApiKeyProvider
         }
 
         // Default licence type falls back to the document date token, which may itself be null.
-        if (license.LicenseInfo.LicenseType == default)
+        if (license.Customer.Kind == default)
         {
             return await _documentVersionTokenProvider.GetVersionTokenAsync();
         }
 
         // A 16-byte digest gives a 24-character Base64 string.
         return Convert.ToBase64String(
-            _md5.ComputeHash(Encoding.UTF8.GetBytes(license.LicenseInfo.LicenseId)));
+            _md5.ComputeHash(Encoding.UTF8.GetBytes(license.Customer.SecondPart)));
     }
 }

@@ -17,7 +17,7 @@ internal class LicenseInfoProvider
         var clntSettings = this.globalAppSettings.GetSnapshotForGlobalScope(null, false).GetClientSettings().DeserializeGlobal();
 
         var licDto = clntSettings?.Licensing;
-        DeploymentFileHelper.xky(licDto);
+        DeploymentFileHelper.AssertNotNull(licDto, false);
 
         var decodedKey = LicenseKey.Parse(licDto?.License);
 
@@ -27,7 +27,7 @@ internal class LicenseInfoProvider
         if (decodedKey.Kind == LicenseType.none)
             return LicenseLimits.ryp;
         
-        var licenseOptions = this.licenseDataProvider.__n71394a12a41de5bfdcc1a7e6(decodedKey.FirstPart, decodedKey.SecondPart);
+        var licenseOptions = this.licenseDataProvider.GetFromLicenseKey(decodedKey.FirstPart, decodedKey.SecondPart);
 
         if (licenseOptions is null)
             return null;

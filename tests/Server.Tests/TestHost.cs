@@ -7,8 +7,10 @@ using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Passwords;
 using Oblatix.ManicTime.Shared.Runtime;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Users;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -64,6 +66,13 @@ internal sealed class TestHost : IDisposable
     public static TestHost CreateWeb(string settingsJson = "{}") => new(settingsJson, true, null);
 
     public T Get<T>() => Services.GetRequiredService<T>();
+
+    /// <summary>
+    /// A user of the server's own type who can sign in but holds no operation.
+    /// </summary>
+    public ServerUser AddUser(string username, string password = "user-secret") =>
+        Get<IUserDatabase>().SaveAsync(ServerUser.CreateNew(UserTypes.Web, username.ToLowerInvariant(), username, username, username + "@example.com",
+            Get<PasswordHasher>().HashPassword(password), null, null, null, 0, null), CancellationToken.None).GetAwaiter().GetResult();
 
     public HttpRequestMessage Request(HttpMethod method, string uri, string username = "admin", string password = AdminPassword)
     {

@@ -3,7 +3,9 @@ using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Host;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Passwords;
 using Oblatix.ManicTime.Shared.Runtime;
@@ -51,6 +53,14 @@ public class AutofacConfigurator
         builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
         builder.RegisterType<PasswordHasher>().SingleInstance();
         builder.RegisterType<HttpContextAuthorizationTokenAccessor>().As<IAuthorizationTokenAccessor>().SingleInstance();
+
+        builder.RegisterType<LicenseDataProvider>().As<ILicenseDataProvider>().SingleInstance();
+        builder.RegisterType<LicenseInfoProvider>().SingleInstance();
+        builder.RegisterType<LicenseWriter>().As<ILicenseWriter>().SingleInstance();
+        builder.RegisterType<DocumentDatabase>().SingleInstance();
+        builder.RegisterType<DocumentVersionTokenProvider>().SingleInstance();
+        builder.RegisterType<HashedWebCatApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
+        builder.RegisterType<CloudWebCatApiKeyProvider>().SingleInstance();
 
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<StartupServiceController>().SingleInstance();

@@ -37,6 +37,7 @@ public class ServerDatabase
         CREATE TABLE IF NOT EXISTS users_to_be_deleted (user_id INTEGER NOT NULL);
         CREATE TABLE IF NOT EXISTS teams (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT NOT NULL);
         CREATE TABLE IF NOT EXISTS team_members (team_id INTEGER NOT NULL, user_id INTEGER NOT NULL, environment_id INTEGER);
+        CREATE TABLE IF NOT EXISTS documents (set_name TEXT NOT NULL, document_key TEXT NOT NULL, content TEXT, updated_utc_time TEXT NOT NULL);
         """;
 
     private readonly string _connectionString;

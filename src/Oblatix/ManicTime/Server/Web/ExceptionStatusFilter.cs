@@ -1,10 +1,11 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Oblatix.ManicTime.Shared;
 
 namespace Oblatix.ManicTime.Server.Web;
 
 /// <summary>
-/// Answers a refused operation with 403 and the message.
+/// Answers a refused operation with 403 and something missing with 404, with the message.
 /// </summary>
 public class ExceptionStatusFilter : IExceptionFilter
 {
@@ -13,6 +14,7 @@ public class ExceptionStatusFilter : IExceptionFilter
         int? status = context.Exception switch
         {
             UnauthorizedAccessException => 403,
+            NotFoundException => 404,
             _ => null
         };
         if (status == null)

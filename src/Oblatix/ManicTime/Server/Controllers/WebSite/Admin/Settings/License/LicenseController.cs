@@ -80,8 +80,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
                 var lc = _licenseDataProvider.GetFromLicenseKey(licenseName?.Trim(), licenseKey?.Trim());
                 if (lc == null)
                     return LicenseCheckResult.InvalidLicenseKey;
-                // An active result is reported as expired here.
-                if (lc.IsActive)
+                // An inactive result is reported as expired.
+                if (!lc.IsActive)
                     return LicenseCheckResult.Expired;
                 return new LicenseCheckResult(null, lc.ExpiryDate?.ToDateTime(TimeOnly.MinValue), lc.SeatCount);
             }

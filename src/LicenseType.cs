@@ -1,0 +1,8 @@
+internal enum LicenseType
+{
+    /// <summary>
+    /// No licence key: the trial.
+    /// </summary>
+    none,
+    valid
+}

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server;
+
+internal interface ILicenseWriter
+{
+    Task WriteLicenseAsync(LicenseKey key, CancellationToken cancellationToken);
+}
