@@ -141,11 +141,11 @@ internal class ProtectedSettings
             else if (name == StringTable.Get(30695))
                 _description = reader.ReadElementString();
             else if (name == StringTable.Get(30671))
-                XmlCryptoHelper.ReadRsaKey(_rsaProvider, reader, StringTable.Get(30671));
+                XmlCryptoHelper.ReadRsaKeyXml(_rsaProvider, reader, StringTable.Get(30671));
             else if (name == StringTable.Get(30615))
-                _keyData = XmlCryptoHelper.ReadBytes(reader, StringTable.Get(30615));
+                _keyData = XmlCryptoHelper.ReadNamedBase64Element(reader, StringTable.Get(30615));
             else if (name == StringTable.Get(30599))
-                _keyHash = XmlCryptoHelper.ReadBytes(reader, StringTable.Get(30599));
+                _keyHash = XmlCryptoHelper.ReadNamedBase64Element(reader, StringTable.Get(30599));
             else if (name == StringTable.Get(30659))
                 _priority = int.Parse(reader.ReadElementString(), CultureInfo.InvariantCulture);
             else if (name == StringTable.Get(30644))
@@ -168,7 +168,7 @@ internal class ProtectedSettings
         writer.WriteElementString(StringTable.Get(30264), Label);
         if (includePrivate)
             writer.WriteElementString(StringTable.Get(30252), Description);
-        XmlCryptoHelper.WriteRsaKey(RsaProvider, writer, StringTable.Get(30420), includePrivate);
+        XmlCryptoHelper.WriteRsaKeyXml(RsaProvider, writer, StringTable.Get(30420), includePrivate);
         // Reading KeyData or KeyHash while it is null calls SettingsKeyLoader.Load(this) first, so
         // writing can fill in key material that was cleared by an earlier Description or Priority
         // change.
