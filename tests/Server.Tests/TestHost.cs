@@ -1,5 +1,7 @@
 using System.Net.Http.Headers;
+using System.Security.Claims;
 using System.Text;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server;
@@ -9,6 +11,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Passwords;
 using Oblatix.ManicTime.Shared.Runtime;
+using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -32,6 +35,8 @@ internal sealed class TestHost : IDisposable
         settings["urls"] = "http://127.0.0.1:0";
         File.WriteAllText(SettingsPath, settings.ToString());
 
+        StorageConfigurationStartupService.DefaultProviderName = "SQLite";
+        ScreenshotStorageConfigurationService.DefaultProviderName = "LocalDisk";
         AppSettings = new GlobalAppSettings(SettingsPath);
         System.IO.Directory.CreateDirectory(AppSettings.GetSnapshot().DataDir());
         ApplicationLog.Initialize(new FileLoggerWriter(AppSettings.GetSnapshot().LogsDir()));
@@ -73,6 +78,15 @@ internal sealed class TestHost : IDisposable
     public ServerUser AddUser(string username, string password = "user-secret") =>
         Get<IUserDatabase>().SaveAsync(ServerUser.CreateNew(UserTypes.Web, username.ToLowerInvariant(), username, username, username + "@example.com",
             Get<PasswordHasher>().HashPassword(password), null, null, null, 0, null), CancellationToken.None).GetAwaiter().GetResult();
+
+    /// <summary>
+    /// Makes the named user the caller of the current request.
+    /// </summary>
+    public void SignIn(string username) =>
+        Get<IHttpContextAccessor>().HttpContext = new DefaultHttpContext
+        {
+            User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Name, username)], "test"))
+        };
 
     public HttpRequestMessage Request(HttpMethod method, string uri, string username = "admin", string password = AdminPassword)
     {

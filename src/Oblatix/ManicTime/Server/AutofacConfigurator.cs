@@ -1,16 +1,26 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Server.ActiveDirectory;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Host;
+using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Passwords;
 using Oblatix.ManicTime.Shared.Runtime;
+using Oblatix.ManicTime.Shared.Screenshots.Storage;
 using Oblatix.ManicTime.Shared.Security;
+using Oblatix.ManicTime.Shared.ServerTagging;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server;
@@ -62,7 +72,21 @@ public class AutofacConfigurator
         builder.RegisterType<HashedWebCatApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
         builder.RegisterType<CloudWebCatApiKeyProvider>().SingleInstance();
 
+        builder.RegisterType<TeamDatabase>().SingleInstance();
+        builder.Register(c => c.Resolve<TeamDatabase>().TeamSaved).As<IObservable<TeamSaved>>();
+        builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+        builder.RegisterType<ServerTagTimelineService>().SingleInstance();
+        builder.RegisterType<TagImportService>().SingleInstance();
+        builder.RegisterType<TimelineLockService>().SingleInstance();
+        builder.RegisterModule<MyTimelinesModule>();
+        builder.RegisterType<ScreenshotCaptureFileService>().SingleInstance();
+        builder.RegisterType<ScreenshotListUpdateStateReaderService>().SingleInstance();
+        builder.RegisterType<ScreenshotListUpdateStateService>().SingleInstance();
+        builder.RegisterPrimaryTeams();
+        builder.RegisterActiveDirectory();
+
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
+        builder.RegisterType<PrimaryTeamsStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<StartupServiceController>().SingleInstance();
         builder.RegisterType<KestrelWebHost>().As<IWebHost>().SingleInstance();
 

@@ -37,6 +37,21 @@ public class ServerDatabase
         CREATE TABLE IF NOT EXISTS users_to_be_deleted (user_id INTEGER NOT NULL);
         CREATE TABLE IF NOT EXISTS teams (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT NOT NULL);
         CREATE TABLE IF NOT EXISTS team_members (team_id INTEGER NOT NULL, user_id INTEGER NOT NULL, environment_id INTEGER);
+        CREATE TABLE IF NOT EXISTS timelines (
+            id INTEGER PRIMARY KEY AUTOINCREMENT,
+            timeline_key TEXT NOT NULL UNIQUE,
+            owner_id INTEGER NOT NULL,
+            schema_name TEXT,
+            timeline_name TEXT,
+            kind TEXT,
+            timeline_type TEXT,
+            is_promoted INTEGER NOT NULL DEFAULT 0,
+            target_timeline_id INTEGER,
+            target_timeline_name TEXT,
+            promoted_by INTEGER,
+            promoted_id INTEGER,
+            promoted_time TEXT);
+        CREATE TABLE IF NOT EXISTS timeline_tags (timeline_id INTEGER NOT NULL, start_time TEXT NOT NULL, end_time TEXT NOT NULL, tags TEXT);
         CREATE TABLE IF NOT EXISTS documents (set_name TEXT NOT NULL, document_key TEXT NOT NULL, content TEXT, updated_utc_time TEXT NOT NULL);
         """;
 

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Screenshots.Storage;
+
+public enum CaptureFileOrder
+{
+    TimeAscending,
+    TimeDescending
+}

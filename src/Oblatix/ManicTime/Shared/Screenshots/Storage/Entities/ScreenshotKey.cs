@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.Screenshots.Storage.Entities;
+
+public record ScreenshotKey(string StorageId, DateTime Time);
