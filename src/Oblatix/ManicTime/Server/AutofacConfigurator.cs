@@ -1,17 +1,28 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
-using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Server.Data;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Host;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Mail;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Passwords;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Runtime;
 using Oblatix.ManicTime.Shared.Screenshots.Storage;
 using Oblatix.ManicTime.Shared.Security;
@@ -74,7 +85,7 @@ public class AutofacConfigurator
 
         builder.RegisterType<TeamDatabase>().SingleInstance();
         builder.Register(c => c.Resolve<TeamDatabase>().TeamSaved).As<IObservable<TeamSaved>>();
-        builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+        builder.RegisterType<TimelineService>().AsSelf().As<ITimelineService>().SingleInstance();
         builder.RegisterType<ServerTagTimelineService>().SingleInstance();
         builder.RegisterType<TagImportService>().SingleInstance();
         builder.RegisterType<TimelineLockService>().SingleInstance();
@@ -83,6 +94,18 @@ public class AutofacConfigurator
         builder.RegisterType<ScreenshotListUpdateStateReaderService>().SingleInstance();
         builder.RegisterType<ScreenshotListUpdateStateService>().SingleInstance();
         builder.RegisterPrimaryTeams();
+
+        builder.RegisterType<UserService>().AsSelf().As<IUserService>().SingleInstance();
+        builder.RegisterType<UserContextScopeFactory>().As<IUserContextScopeFactory>().SingleInstance();
+        builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+        builder.RegisterTypes(typeof(LeaveService), typeof(LeaveTypeDatabase), typeof(AnnualLeaveDatabase), typeof(ServerRoleDatabase),
+            typeof(ScreenshotsDiagnosticsService), typeof(TokenGenerator), typeof(NotificationService), typeof(TagCombinationListDatabase),
+            typeof(AssignmentUpdaterFactory), typeof(MailSendingService), typeof(ArchiveService), typeof(UserLinkService)).SingleInstance();
+        // The services that work in a user context scope, on the scope's user.
+        builder.RegisterTypes(typeof(ScreenshotsDownloadService), typeof(ComputerRemover), typeof(CategoryAssignmentUpdateService),
+            typeof(RiskProfileService), typeof(ProductivityRuleService), typeof(DevelopmentThemesService), typeof(CategoryDatabase),
+            typeof(ToDoService), typeof(ProductiveBitSuggestionsService), typeof(ScreenshotsWebUploadService)).InstancePerLifetimeScope();
         builder.RegisterActiveDirectory();
 
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();

@@ -12,8 +12,8 @@ public class ServerDatabase
     private const string Schema = """
         CREATE TABLE IF NOT EXISTS users (
             id INTEGER PRIMARY KEY AUTOINCREMENT,
-            user_type TEXT NOT NULL,
-            user_key TEXT NOT NULL,
+            user_type TEXT,
+            user_key TEXT,
             username TEXT NOT NULL,
             name TEXT,
             email TEXT,
@@ -52,7 +52,13 @@ public class ServerDatabase
             promoted_id INTEGER,
             promoted_time TEXT);
         CREATE TABLE IF NOT EXISTS timeline_tags (timeline_id INTEGER NOT NULL, start_time TEXT NOT NULL, end_time TEXT NOT NULL, tags TEXT);
-        CREATE TABLE IF NOT EXISTS documents (set_name TEXT NOT NULL, document_key TEXT NOT NULL, content TEXT, updated_utc_time TEXT NOT NULL);
+        CREATE TABLE IF NOT EXISTS documents (set_name TEXT NOT NULL, document_key TEXT NOT NULL, user_id INTEGER, content TEXT, updated_utc_time TEXT NOT NULL);
+        CREATE TABLE IF NOT EXISTS user_history (user_id INTEGER NOT NULL, performed_by TEXT, action_type TEXT NOT NULL, category TEXT NOT NULL,
+            action TEXT, detail TEXT, value TEXT, time TEXT NOT NULL);
+        CREATE TABLE IF NOT EXISTS user_links (user_id INTEGER NOT NULL, link TEXT NOT NULL);
+        CREATE TABLE IF NOT EXISTS leaves (id INTEGER PRIMARY KEY AUTOINCREMENT, user_id INTEGER NOT NULL);
+        CREATE TABLE IF NOT EXISTS annual_leaves (id INTEGER PRIMARY KEY AUTOINCREMENT, user_id INTEGER NOT NULL);
+        CREATE TABLE IF NOT EXISTS computers (user_id INTEGER NOT NULL, name TEXT NOT NULL);
         """;
 
     private readonly string _connectionString;

@@ -97,6 +97,11 @@ public class UserDatabase : IUserDatabase
             """,
             ("$id", userId), ("$from", fromUserId), ("$type", ((UserSourceIdType)sourceIdType).ToString()), ("$windows", isWindowsUser));
 
+    public void InsertHistory(int userId, string performedBy, ServerHistoryActionType actionType, HistoryActionCategory category,
+        string action, string detail, string value, DateTime time) =>
+        _database.Insert("user_history", ("user_id", userId), ("performed_by", performedBy), ("action_type", actionType.ToString()),
+            ("category", category.ToString()), ("action", action), ("detail", detail), ("value", value), ("time", time));
+
     private static string In<T>(List<(string, object)> parameters, T[] values) =>
         string.Join(", ", values.Select(value =>
         {

@@ -18,7 +18,6 @@ using Oblatix.ManicTime.Server.Mail;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.Utils;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories;
-using Oblatix.ManicTime.Shared.Settings;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -55,61 +54,13 @@ namespace Oblatix.ManicTime.Server.Users
             }
         }
 
-        /// <summary>
-        /// Resets a user's password.
-        /// </summary>
-        /// <param name="manicTimeUser">The user for whom the password is being reset.</param>
-        /// <param name="cancellationToken">The cancellation token for the operation.</param>
-        /// <returns>A task representing the asynchronous operation, which resolves with the server user.</returns>
-        public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-        {
-            var reset = this.dbContext.PasswordReset.FirstOrDefault(
-                r => r.Token == manicTimeUser.ResetPasswordToken && r.Expiration >= DateTime.UtcNow);
-
-            if (reset == null)
-                return null;
-
-            var user = this.GetUserByIdAsync(reset.UserId);
-            var salt = this.GetSalt(user.Result.Id);
-
-            var userFromDatabase = await this.dbContext.Users.FirstOrDefaultAsync(
-                                       u =>
-                                           u.Username == user.Result.Username
-                                           && u.Password == salt + manicTimeUser.Password,
-                                       cancellationToken: cancellationToken)
-                                   ?? await GetUserAsync(
-                                       user.Result.Username,
-                                       salt + manicTimeUser.Password,
-                                       cancellationToken);
-
-            if (userFromDatabase == null)
-                return null;
-
-            var dbUser = await this.dbContext.Users.FirstOrDefaultAsync(
-                u => u.Id == userFromDatabase.Id,
-                cancellationToken);
-
-            if (dbUser == null)
-                return null;
-
-            await Update(
-                userFromDatabase.Id,
-                p => p.Set(a => a.PasswordResetSecret, Guid.NewGuid().ToString(@"N")),
-                cancellationToken);
-
-            await this.dbContext.PasswordReset.Where(r => r.UserId == dbUser.Id).DeleteAsync(token: cancellationToken);
-
-            return userFromDatabase;
-        }
-
         public async Task<ServerUser> ResetPasswordHardAsync(
             ManicTimeUser manicTimeUser,
             CancellationToken cancellationToken)
         {
             var serverUser =
-                await this.dbContext.Users.FirstOrDefaultAsync(
-                    u => u.Username == manicTimeUser.Username,
-                    cancellationToken);
+                (await _userDatabase.GetAsync(UserDatabaseQuery.All, cancellationToken)).FirstOrDefault(
+                    u => u.Username == manicTimeUser.Username);
 
             if (serverUser == null)
                 return null;
@@ -117,7 +68,7 @@ namespace Oblatix.ManicTime.Server.Users
             if (serverUser.UserType != UserTypes.Web)
                 return serverUser;
 
-            await this.UnblockUserAsync(serverUser, cancellationToken);
+            await this.UnlockUserAsync(serverUser, cancellationToken);
 
             await this.mailSendingService.SendRestPasswordMailAsync(serverUser, null);
 
@@ -138,7 +89,7 @@ namespace Oblatix.ManicTime.Server.Users
         {
             try
             {
-                var user = await this.GetUserByIdAsync(userId, cancellationToken);
+                var user = await this.GetAsync(userId, cancellationToken);
 
                 if (user.UserType != UserTypes.Web)
                 {
@@ -180,37 +131,6 @@ namespace Oblatix.ManicTime.Server.Users
             }
         }
 
-        /// <summary>
-        /// Removes all expired password reset requests from the database.
-        /// </summary>
-        /// <param name="cancellationToken">The cancellation token for the operation.</param>
-        /// <returns>A task representing the asynchronous operation.</returns>
-        public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-        {
-            try
-            {
-                const int batchSize = 50; // the number of rows to be deleted can be big, we should batch it
-                int deletedCount;
-
-                do
-                {
-                    deletedCount = await this.dbContext.PasswordReset
-                        .Where(resetRow => resetRow.Expiration < DateTime.UtcNow)
-                        .Take(batchSize)
-                        .DeleteAsync(token: cancellationToken);
-
-                    if (deletedCount > 0)
-                    {
-                        this.logger.LogInformation($"Deleted {deletedCount} expired password resets");
-                    }
-                } while (deletedCount > 0);
-            }
-            catch (Exception e)
-            {
-                this.logger.LogError(e, $"Failed deleting expired password resets: {e.Message}");
-            }
-        }
-
         public async Task SetMailErrorAsync(
             int userId,
             string mailError,
@@ -218,8 +138,7 @@ namespace Oblatix.ManicTime.Server.Users
         {
             try
             {
-                await this.dbContext.Users.Where(row => row.Id == userId)
-                    .Set(server => server.MailError, mailError).UpdateAsync(cancellationToken);
+                await Update(userId, row => row.Set(server => server.MailError, mailError), cancellationToken);
             }
             catch (Exception e)
             {
@@ -231,28 +150,31 @@ namespace Oblatix.ManicTime.Server.Users
         {
             try
             {
-                var leaveUser = this.serviceContext.leaveOfAbsencesService
+                await RemoveUserFromGlobalSettings(user.UserId, cancellationToken);
+                await RemoveUserFromTimelines(user.UserId, cancellationToken);
+
+                var leaveUser = _leaveService
                     .LeaveUsers.FirstOrDefault(u => u.UserId == user.UserId);
                 if (leaveUser is not null)
                 {
-                    await this.serviceContext.leaveOfAbsencesService.RemoveReferencesAsync(leaveUser, this.dbContext);
+                    await _leaveService.RemoveReferencesAsync(leaveUser);
                 }
 
-                var anualLeavesIds = this.serviceContext.leaveOfAbsencesService.AnnualLeaves
+                var anualLeavesIds = _annualLeaveDatabase.AnnualLeaves
                     .Where(al => al.UserId == user.UserId).Select(a => a.Id).ToHashSet();
-                var anualLeaveRemoved = await this.serviceContext.anualLeaveService.RemoveByIdsAsync(this.dbContext, anualLeavesIds);
+                var anualLeaveRemoved = await _annualLeaveDatabase.RemoveByIdsAsync(anualLeavesIds);
 
                 bool teamReferenceRemoved = false;
-                foreach (var team in this.serviceContext.teamService.Teams.ToArray())
+                foreach (var team in _teamDatabase.Teams.ToArray())
                 {
                     if (team.Members.Any(m => m.UserId == user.UserId))
                     {
-                        var t = this.serviceContext.teamService.GetCopy(team);
+                        var t = team with { };
                         List<TeamMember> m = t.Members.ToList();
                         m.RemoveAll(v => v.UserId == user.UserId);
                         t.Members = m.ToArray();
 
-                        bool success = await this.serviceContext.teamService.UpdateAsync(t, this.dbContext);
+                        bool success = await _teamDatabase.UpdateAsync(t);
                         if (success is false)
                         {
                             this.logger.LogError($"Could not remove user id {user.UserId} from team id {team.Id}");
@@ -271,7 +193,7 @@ namespace Oblatix.ManicTime.Server.Users
 
                 
                 if (leaveUser is null && anualLeaveRemoved is false
-                    && this.serviceContext.leaveOfAbsencesService.AnnualLeaves.Any(al => al.UserId == user.UserId) is false 
+                    && _annualLeaveDatabase.AnnualLeaves.Any(al => al.UserId == user.UserId) is false 
                     && teamReferenceRemoved)
                 {
                     // do nothing
@@ -288,7 +210,7 @@ namespace Oblatix.ManicTime.Server.Users
                 {
                     this.logger.LogError("Error occured while remving user references from teamService");   
                 }
-                else if (this.serviceContext.leaveOfAbsencesService.AnnualLeaves.Any(al => al.UserId == user.UserId))
+                else if (_annualLeaveDatabase.AnnualLeaves.Any(al => al.UserId == user.UserId))
                 {
                     this.logger.LogError(
                         "Error occured while remving user references from leaveOfAbsencesService since there are still some AnnualLeaves");
@@ -302,22 +224,16 @@ namespace Oblatix.ManicTime.Server.Users
 
         private async Task DeleteCustomWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)
         {
-            foreach (var row in this.serviceContext.customWorkTimeService.CustomWorkTimeSettingsCollection
-                .ToArray()
-                .Where(a => a.OwnerId == userId))
-            {
-                await this.serviceContext.customWorkTimeService.Delete(this.dbContext, row.SettingsId);
-            }
+            await RemoveUserFromGlobalSettings(userId, cancellationToken);
         }
         private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
         {
-            var services = this.serviceContext;
-            var tlService = services.timelineService;
+            var tlService = _timelineService;
             var ownersTimelines = tlService
                     .Timelines
                     .Where(tm => tm.OwnerId == userId);
 
-            foreach (var tl in services.archiveService.GetArchiveTimelines())
+            foreach (var tl in _archiveService.GetArchiveTimelines())
             {
                 foreach (var otl in ownersTimelines)
                 {
@@ -333,17 +249,17 @@ namespace Oblatix.ManicTime.Server.Users
                         otl.PromotedId = null;
                         otl.PromotedTime = null;
 
-                        await services.archiveService.PromoteTimelineAsync(otl.Id, this.dbContext, tl);
+                        await _archiveService.PromoteTimelineAsync(otl, tl);
                     }
                 }
             }
 
             foreach (var otl in ownersTimelines)
             {
-                if (this.serviceContext.archiveService.FindTimelineById(otl.Id) is { } t)
-                    this.serviceContext.archiveService.DeleteTimeline(t);
+                if (_archiveService.FindTimelineById(otl.Id) is { } t)
+                    _archiveService.DeleteTimeline(t);
 
-                await tlService.DeleteTimelineAsync(otl.Id, this.dbContext);
+                await tlService.DeleteTimelineAsync(otl.TimelineKey, "Deactivate", cancellationToken: cancellationToken);
             }
         }
 
@@ -361,11 +277,11 @@ namespace Oblatix.ManicTime.Server.Users
         {
             try
             {
-                await this.DisableAsync(serverUser, cancellationToken);
+                await this.LockUserAsync(serverUser, cancellationToken);
                 await RemoveAllUserReferencesAsync(serverUser, cancellationToken);
                 await DeleteUserTimelinesAsync(serverUser.UserId, cancellationToken);
                 await DeleteCustomWorkTimeSettingsAsync(serverUser.UserId, cancellationToken);
-                await this.serviceContext.mlinkService.RemoveUserLinksAsync(this.dbContext.ConnectionId, serverUser.UserId, cancellationToken);
+                await _userLinkService.RemoveUserLinksAsync(serverUser.UserId, cancellationToken);
             }
             catch (Exception e)
             {
@@ -375,40 +291,12 @@ namespace Oblatix.ManicTime.Server.Users
             return serverUser;
         }
 
-        /// <summary>
-        /// Determines whether the total number of non-deleted users is below the license limit.
-        /// </summary>
-        /// <param name="cancellationToken">A cancellation token for asynchronous operation.</param>
-        /// <returns>True if the number of users is below the license limit; otherwise, false.</returns>
-        public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
-        {
-            try
-            {
-                var totalLicensedUsers = await this.licensedUsersCountService.GetTotalLicensedUsersCountAsync();
-                var userCountInDatabase = await this.dbContext.Users.CountAsync(u => u.Deleted == false, cancellationToken);
-
-                return userCountInDatabase < totalLicensedUsers;
-            }
-            catch (Exception e)
-            {
-                this.logger.LogError(e, $"Failed to count users: {e.Message}");
-                return false;
-            }
-        }
-
         public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(
             IEnumerable<ServerUser> users,
             int currentUserId,
             CancellationToken cancellationToken = default)
         {
-            var usersOperationBuilder = this.CreateUsersOperationBuilder();
-            var serverUsers = users as ServerUser[] ?? users.ToArray();
-
-            var result = serverUsers.ToDictionary(
-                u => u.UserId,
-                u => usersOperationBuilder.GetAllowedOperations(u));
-
-            return result;
+            return await CalculateUsersAllowedOperationsAsync(users, currentUserId, cancellationToken);
         }
 
         public async Task<bool> CheckAllowedOperationsAsync(
@@ -429,5 +317,32 @@ namespace Oblatix.ManicTime.Server.Users
 
             return permittedOperation;
         }
+    
+        /// <summary>
+        /// An address with this ending stands in for a missing one.
+        /// </summary>
+        private const string PlaceholderMailPostfix = "@placeholder.invalid";
+
+        /// <summary>
+        /// This piece's name for the class's logger.
+        /// </summary>
+        private ILogger<UserService> logger => _logger;
+
+        [SupportedOSPlatform("windows")]
+        private string GetDisplayNameFromPrincipal(Principal principal) => principal?.DisplayName ?? principal?.Name;
+
+        /// <summary>
+        /// Saves the user with the id as the change gives it.
+        /// </summary>
+        private async Task<ServerUser> Update(int userId, Func<ServerUser, ServerUser> change, CancellationToken cancellationToken) =>
+            await _userDatabase.SaveAsync(change(await GetAsync(userId, cancellationToken)), cancellationToken);
+
+        /// <summary>
+        /// Records an action done on a user in the user history.
+        /// </summary>
+        private void LogPerformedAction(ServerUser user, string action, ServerHistoryActionType actionType, HistoryActionCategory category,
+            string value, ManicTimeUser performedBy, int userId, string detail) =>
+            _userDatabase.InsertHistory(userId, performedBy.Username, actionType, category, string.Format(action, user.Username), detail, value,
+                _timeProvider.GetUtcNow().UtcDateTime);
     }
 }

@@ -7,7 +7,6 @@ using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.LocalizationUtils;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.SystemInformation;
@@ -82,9 +81,8 @@ namespace Oblatix.ManicTime.Server.Users
             var timelines = await _timelineService.GetTimelinesAsync(cancellationToken)
                 .ConfigureAwait(false);
 
-            // Timelines are matched by comparing OidcSubject with the numeric id as text, so user
-            // 42 matches "42".
-            foreach (var timeline in timelines.Where(x => x.OidcSubject == userId.ToString()))
+            // The user's timelines are the ones it owns.
+            foreach (var timeline in timelines.Where(x => x.OwnerId == userId))
             {
                 await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser", cancellationToken: cancellationToken)
                     .ConfigureAwait(false);
@@ -109,7 +107,8 @@ namespace Oblatix.ManicTime.Server.Users
                 // user is stored.
                 if (maybeExisting != null)
                 {
-                    serverUser = maybeExisting.Update(manicTimeUser);
+                    serverUser = await _userDatabase.SaveAsync(maybeExisting.Update(manicTimeUser), cancellationToken)
+                        .ConfigureAwait(false);
                 }
                 else
                 {

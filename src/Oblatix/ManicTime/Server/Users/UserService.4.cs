@@ -4,8 +4,6 @@ using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Diagnostics;
-using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 

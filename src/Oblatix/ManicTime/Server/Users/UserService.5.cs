@@ -71,7 +71,7 @@ public partial class UserService : IUserService
         foreach (var userSource in userSources)
         {
             var serverUser = await this.GetOrCreateUserAsync(userSource, cancellationToken).ConfigureAwait(false);
-            users.Add(serverUser.ServerUser);
+            users.Add(serverUser.User);
         }
 
         return users.ToArray();
@@ -79,7 +79,7 @@ public partial class UserService : IUserService
 
     public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken)
     {
-        LicenseLimits? licenseLimits = this._licenseReader.GetLicenseLimits();
+        LicenseLimits? licenseLimits = this._licenseReader.ResolveLicense();
 
         ServerUser[] users = await this._userDatabase.GetAsync(
             UserDatabaseQuery.All with { IncludeArchived = false },
@@ -91,29 +91,5 @@ public partial class UserService : IUserService
         var isBelowLimit = unarchivedUserCount < userLimit;
 
         return isBelowLimit;
-    }
-
-    public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        using var _ = Profiler.Task($"{nameof(UserService)}.{nameof(LockUserAsync)}");
-
-        var mtUser = (ManicTimeUser)user;
-
-        if (string.IsNullOrEmpty(mtUser.LockSecret))
-            throw new ArgumentException("LockUser arguments are missing.");
-
-        var existingUsers = await this._userDatabase.GetAsync(
-            UserDatabaseQuery.All.WithUserTypeAndKey(mtUser.UserType, mtUser.UserKey),
-            cancellationToken).ConfigureAwait(false);
-
-        ServerUser? existingUser = existingUsers.SingleOrDefault();
-        if (existingUser is null)
-            return null;
-
-        ServerUser lockedUser = existingUser.Lock(TripleDesCipher.Encrypt(mtUser.LockSecret));
-
-        var result = await this._userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
-
-        return result;
     }
 }

@@ -1,18 +1,11 @@
-using Oblatix.ManicTime.Server.HousekeepingJobs;
-using Oblatix.ManicTime.Server.JobSchedulers;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Metrics;
 using Oblatix.ManicTime.Shared.Passwords;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
-using Oblatix.ManicTime.Shared.Searching;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.TimeProviders;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Users.Preferences;
-using Oblatix.ManicTime.Shared.Users.Reports;
-using Oblatix.ManicTime.Shared.Users.TableSettings;
 namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService

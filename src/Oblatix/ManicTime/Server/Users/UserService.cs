@@ -20,23 +20,19 @@ using System.Runtime.Versioning;
 using System.Security.Claims;
 using Oblatix.ManicTime.Server.Contract;
 using Oblatix.ManicTime.Server.Data;
+using Oblatix.ManicTime.Server.Database;
+using Oblatix.ManicTime.Server.Mail;
+using Oblatix.ManicTime.Shared.Passwords;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.ManicTime.Server.Locks;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
-using Oblatix.ManicTime.Server.ThirdPartyIntegration.EventsAndUsersWebService;
-using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Settings.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Common.ResponseStatus;
-using Oblatix.ManicTime.Shared.Expressions;
-using Oblatix.ManicTime.Shared.Integration;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Screenshots;
-using Oblatix.ManicTime.Shared.ServerWebServiceModels;
 
 namespace Oblatix.ManicTime.Server.Users
 {
@@ -137,6 +133,9 @@ namespace Oblatix.ManicTime.Server.Users
 
         private readonly TimeProvider _timeProvider;
         private readonly LicenseInfoProvider _licenseReader;
+        private readonly MailSendingService mailSendingService;
+        private readonly ArchiveService _archiveService;
+        private readonly UserLinkService _userLinkService;
 
 
         public bool CanEditUsers => true;
@@ -183,6 +182,9 @@ namespace Oblatix.ManicTime.Server.Users
             _timeProvider = timeProvider;
 
             _licenseReader = serviceProvider.GetRequiredService<LicenseInfoProvider>();
+            mailSendingService = serviceProvider.GetRequiredService<MailSendingService>();
+            _archiveService = serviceProvider.GetRequiredService<ArchiveService>();
+            _userLinkService = serviceProvider.GetRequiredService<UserLinkService>();
         }
 
         /// <summary>
@@ -332,54 +334,16 @@ namespace Oblatix.ManicTime.Server.Users
         readonly AsyncLockWithKey _getOrCreateUserLock = new AsyncLockWithKey(true);
 
         /// <summary>
-        /// Creates user, if it doesn't exits, otherwise returns existing user 
+        /// Gets the user with the id, if it exists.
         /// </summary>
-        public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-        {
-            var createdUsers = new List<ServerUser>();
-            foreach (var userSource in userSources)
-            {
-                _logger.Debug($"GetUserAsync({userSource.Source}{userSource.Username})");
-                createdUsers.Add((await GetOrCreateUserAsync(userSource, cancellationToken)).User);
-                _logger.Debug($"Done GetUserAsync({userSource.Source}{userSource.Username})");
-            }
-
-            return createdUsers.ToArray();
-        }
+        public async Task<ServerUser> GetAsync(int userId, CancellationToken cancellationToken) =>
+            (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken)).SingleOrDefault();
 
         /// <summary>
-        /// Creates user, if it doesn't exits, otherwise returns existing user 
+        /// Gets the user with the username, if it exists; the first when several share it.
         /// </summary>
-        public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-        {
-            //Creating users has to be exclusive, because of profiles, etc.
-            using var userLock = await _getOrCreateUserLock.LockAsync(userSource.Username, cancellationToken);
-
-            // Look up and create happen under the same username lock, so a second caller sees the
-            // first caller's new user instead of inserting a duplicate.
-            var user = await GetAsync(userSource, cancellationToken);
-
-            if (user.CheckExists())
-            {
-                return new GetOrCreateUserResult(user, false);
-            }
-
-            return new GetOrCreateUserResult(await CreateUserAsync(userSource, cancellationToken), true);
-        }
-
-        /// <summary>
-        /// Gets use if exists
-        /// </summary>
-        public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-        {
-            // ManicTimeUser sources are matched by username, and every other source by UserId.
-            if (userSource is ManicTimeUser)
-            {
-                return await GetAsync(userSource.Username, cancellationToken);
-            }
-
-            return await GetAsync(userSource.UserId, cancellationToken);
-        }
+        public async Task<ServerUser> GetAsync(string username, CancellationToken cancellationToken) =>
+            (await _userDatabase.GetAsync(UserDatabaseQuery.All, cancellationToken)).FirstOrDefault(a => a.Username == username);
 
         /// <summary>
         /// A new user starts with an empty password and email and is unlocked. Creating a user who
@@ -740,5 +704,57 @@ namespace Oblatix.ManicTime.Server.Users
                 _logger.Information($"Next batch of users to rename has '{duplicateUsernames.Length}' with duplicate usernames");
             }
         }
+    
+        /// <summary>
+        /// Gives a new user the default profile from the settings (users.defaultProfile), when one is set.
+        /// </summary>
+        private Task ResolveProfileForNewUserAsync(ServerUser user, CancellationToken cancellationToken)
+        {
+            var defaultProfile = _globalAppSettings.GetSnapshot().Get<string>("users.defaultProfile");
+            if (user.Configuration == null && defaultProfile != null)
+            {
+                user.Configuration = defaultProfile;
+                _userDatabase.UpdateUser(user);
+            }
+
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// The accounts in which the user is impersonated.
+        /// </summary>
+        private ServerUser[] GetImpersonatedUsers(ServerUser user) =>
+            _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(UserTypes.Impersonated, user.UserId.ToString()), CancellationToken.None)
+                .GetAwaiter().GetResult();
+
+        /// <summary>
+        /// The user's entry under the directory's search root, found by its object GUID; null when there is none.
+        /// </summary>
+        [SupportedOSPlatform("windows")]
+        private ActiveDirectoryUserInformation LoadUserInformationFromActiveDirectory(string sourceUserId)
+        {
+            using var root = new DirectoryEntry(_globalAppSettings.ActiveDirectorySearchRoot);
+            using var searcher = new DirectorySearcher(root, "(objectGUID=" + ToLdapFilterValue(Guid.Parse(sourceUserId)) + ")",
+                ["givenName", "sn", "mail", "department", "manager", "userAccountControl"]);
+            var result = searcher.FindOne();
+            if (result == null)
+                return null;
+
+            string Get(string name) => result.Properties[name].Count > 0 ? result.Properties[name][0]?.ToString() : null;
+            string managerSourceUserId = null, managerEmail = null;
+            if (Get("manager") is { } managerDistinguishedName)
+            {
+                using var manager = new DirectoryEntry("LDAP://" + managerDistinguishedName);
+                managerSourceUserId = manager.Guid.ToString();
+                managerEmail = manager.Properties["mail"].Value?.ToString();
+            }
+
+            // Flag 2 of userAccountControl is ACCOUNTDISABLE.
+            var isDisabled = (Convert.ToInt32(result.Properties["userAccountControl"][0]) & 2) != 0;
+            return new ActiveDirectoryUserInformation(sourceUserId, Get("givenName"), Get("sn"), Get("mail"), Get("department"),
+                managerSourceUserId, managerEmail, isDisabled);
+        }
+
+        private static string ToLdapFilterValue(Guid guid) => string.Concat(guid.ToByteArray().Select(b => "\\" + b.ToString("x2")));
     }
 }

@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Shared.Teams;
 
 namespace Oblatix.ManicTime.Shared.Users;
@@ -57,4 +58,10 @@ public interface IUserDatabase
     /// that the other user holds.
     /// </summary>
     void UpdateUserXrefSourceIDType(int userId, int sourceIdType, int fromUserId, bool isWindowsUser);
+
+    /// <summary>
+    /// Records an action done on the user.
+    /// </summary>
+    void InsertHistory(int userId, string performedBy, ServerHistoryActionType actionType, HistoryActionCategory category,
+        string action, string detail, string value, DateTime time);
 }

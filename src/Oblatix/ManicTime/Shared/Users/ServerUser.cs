@@ -5,7 +5,7 @@ namespace Oblatix.ManicTime.Shared.Users;
 /// <summary>
 /// A user account as the user database keeps it. The methods return changed copies to be saved.
 /// </summary>
-public record ServerUser(string Username)
+public record ServerUser(string Username) : IUserSource
 {
     private Team _primaryTeam;
     private ServerUser _user;
@@ -63,6 +63,9 @@ public record ServerUser(string Username)
             ManagerId = value?.Id;
         }
     }
+
+    public Task<UserDetails> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken) =>
+        Task.FromResult(new UserDetails(Name, Email));
 
     public static ServerUser CreateNew(string userType, string userKey, string username, string name, string email,
         string password, string token, string cookieSecret, string lockSecret, int id, string oidcSubject) =>

@@ -8,4 +8,9 @@ public static class UserTypes
     public const string Web = "ManicTime";
 
     public const string Windows = "Windows";
+
+    /// <summary>
+    /// An account in which another user is impersonated; its key is that user's id.
+    /// </summary>
+    public const string Impersonated = "Impersonated";
 }

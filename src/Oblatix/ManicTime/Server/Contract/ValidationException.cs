@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Server.Contract;
+
+public class ValidationException : Exception
+{
+    public ValidationException(string message) : base(message)
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.Database;
+
+public enum ServerHistoryActionType
+{
+    ResetPassword,
+    UserUpdated
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Users
+{
+    /// <summary>
+    /// The service that manages the server's users.
+    /// </summary>
+    public interface IUserService
+    {
+    }
+}

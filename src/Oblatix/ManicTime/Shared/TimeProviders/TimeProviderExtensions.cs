@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.TimeProviders;
+
+public static class TimeProviderExtensions
+{
+    public static DateTime GetUtcDateTimeNow(this TimeProvider timeProvider, DateTimeKind kind) =>
+        DateTime.SpecifyKind(timeProvider.GetUtcNow().UtcDateTime, kind);
+}
