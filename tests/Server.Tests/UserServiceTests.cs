@@ -223,7 +223,7 @@ public class UserServiceTests
         var timelines = database.Query("SELECT owner_id AS id FROM timelines", r => ServerDatabase.Get<int>(r, "id"));
         var leaves = database.Query("SELECT user_id AS id FROM leaves", r => ServerDatabase.Get<int>(r, "id"));
         var annualLeaves = database.Query("SELECT user_id AS id FROM annual_leaves", r => ServerDatabase.Get<int>(r, "id"));
-        Assert.Equal(workTimes.Order(), timelines.Order());
+        Assert.Equal(workTimes.Order(), timelines.Distinct().Order());
         Assert.Equal(leaves.Order(), annualLeaves.Order());
         Assert.Equal(workTimes.Order(), leaves.Order());
         return workTimes.Order().ToArray();

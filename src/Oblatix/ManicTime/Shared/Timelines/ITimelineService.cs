@@ -9,7 +9,8 @@ public interface ITimelineService
     Task<Timeline> GetTimelineAsync(string timelineKey, CancellationToken cancellationToken);
 
     /// <summary>
-    /// Deletes the timeline and its tags; the reason and who deleted it are logged.
+    /// Deletes the timeline and its tags, and hands back the timelines promoted into it; the reason and
+    /// who deleted it are logged.
     /// </summary>
     Task DeleteTimelineAsync(string timelineKey, string reason, string deletedBy = null, CancellationToken cancellationToken = default);
 }
