@@ -22,7 +22,6 @@ using Oblatix.ManicTime.Server.Contract;
 using Oblatix.ManicTime.Server.Data;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Mail;
-using Oblatix.ManicTime.Shared.Passwords;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
@@ -31,6 +30,7 @@ using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Passwords;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Screenshots;
 
@@ -197,9 +197,8 @@ namespace Oblatix.ManicTime.Server.Users
         {
             var usersToBeDeleted = new List<int>();
 
-            // The admin, guest and system usernames are locked in this fixed order. These are the
-            // same keyed locks that GetOrCreateUserAsync takes per username, so those built-in
-            // accounts cannot be created while a delete is in progress.
+            // The admin, guest and system usernames are locked in this fixed order, so deletes run
+            // one at a time. GetOrCreateUserAsync locks by user type and key, not by these names.
             using (await _getOrCreateUserLock.LockAsync(ManicTimeUser.Admin.Username, cancellationToken))
             using (await _getOrCreateUserLock.LockAsync(ManicTimeUser.Guest.Username, cancellationToken))
             using (await _getOrCreateUserLock.LockAsync(ManicTimeUser.System.Username, cancellationToken))
