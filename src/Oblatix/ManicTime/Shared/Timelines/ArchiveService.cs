@@ -38,15 +38,5 @@ public class ArchiveService
     /// <summary>
     /// Takes the archive timeline out of the archive: the timelines promoted into it are handed back.
     /// </summary>
-    public void DeleteTimeline(Timeline archiveTimeline)
-    {
-        foreach (var promoted in _timelineService.Timelines.Where(a => a.TargetTimelineId == archiveTimeline.Id))
-        {
-            promoted.IsPromoted = false;
-            promoted.TargetTimelineId = null;
-            promoted.TargetTimelineName = null;
-            promoted.PromotedTime = null;
-            _timelineService.SavePromotion(promoted);
-        }
-    }
+    public void DeleteTimeline(Timeline archiveTimeline) => _timelineService.HandBackPromotedTimelines(archiveTimeline.TimelineKey);
 }

@@ -25,15 +25,21 @@ public class TimelineService : ITimelineService
 
     public Task DeleteTimelineAsync(string timelineKey, string reason, string deletedBy = null, CancellationToken cancellationToken = default)
     {
-        _database.Execute("""
-            UPDATE timelines SET is_promoted = 0, target_timeline_id = NULL, target_timeline_name = NULL, promoted_time = NULL
-            WHERE target_timeline_id IN (SELECT id FROM timelines WHERE timeline_key = $key)
-            """, ("$key", timelineKey));
+        HandBackPromotedTimelines(timelineKey);
         _database.Execute("DELETE FROM timeline_tags WHERE timeline_id IN (SELECT id FROM timelines WHERE timeline_key = $key)", ("$key", timelineKey));
         if (_database.Execute("DELETE FROM timelines WHERE timeline_key = $key", ("$key", timelineKey)) > 0)
             ApplicationLog.WriteInfo($"Deleted timeline {timelineKey} ({reason}{(deletedBy == null ? "" : ", by " + deletedBy)}).");
         return Task.CompletedTask;
     }
+
+    /// <summary>
+    /// The timelines promoted into the timeline are no longer promoted.
+    /// </summary>
+    public void HandBackPromotedTimelines(string timelineKey) =>
+        _database.Execute("""
+            UPDATE timelines SET is_promoted = 0, target_timeline_id = NULL, target_timeline_name = NULL, promoted_time = NULL
+            WHERE target_timeline_id IN (SELECT id FROM timelines WHERE timeline_key = $key)
+            """, ("$key", timelineKey));
 
     /// <summary>
     /// Stores the timeline's promotion.
