@@ -120,8 +120,6 @@ public class ServerDatabase
         var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
         if (type == typeof(DateTime))
             return (T)(object)DateTime.Parse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-        if (type == typeof(DateTimeOffset))
-            return (T)(object)DateTimeOffset.Parse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
         return (T)Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
     }
 
@@ -142,7 +140,6 @@ public class ServerDatabase
             {
                 null => DBNull.Value,
                 DateTime date => date.ToString("O", CultureInfo.InvariantCulture),
-                DateTimeOffset date => date.ToString("O", CultureInfo.InvariantCulture),
                 _ => value
             });
         }
