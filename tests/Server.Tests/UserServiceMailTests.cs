@@ -63,7 +63,7 @@ public class UserServiceMailTests
     }
 
     [Fact]
-    public async Task Deactivate_LocksUser_RemovesReferences_HandsPromotedTimelinesBack_DeletesTimelinesAndLinks()
+    public async Task Deactivate_LocksUser_PromotesTimelinesIntoArchivesByTheRules_DeletesTimelinesReferencesAndLinks()
     {
         using var host = TestHost.Create();
         var users = host.Get<UserService>();
@@ -72,11 +72,9 @@ public class UserServiceMailTests
         var bob = host.AddUser("bob");
         UserServiceTests.AddReferences(host, alice, bob);
         var global = TimelineTests.AddTimeline(database, "global", bob.Id, "Archive", "GlobalPromoted");
-        var own = TimelineTests.AddTimeline(database, "alice-archive", alice.Id, "Archive", "UserPromoted");
-        var master = TimelineTests.AddTimeline(database, "alice-master", alice.Id, "Computer", "Master");
-        var bobs = TimelineTests.AddTimeline(database, "bob-in-alice-archive", bob.Id, "Computer");
-        database.Update("timelines", bobs, ("is_promoted", true), ("target_timeline_id", own));
-        TimelineTests.AddTag(database, master, 9, 10, "work");
+        var archive = TimelineTests.AddTimeline(database, "user-archive", bob.Id, "Archive", "UserPromoted");
+        TimelineTests.AddTag(database, TimelineTests.AddTimeline(database, "alice-computer", alice.Id, "Computer"), 8, 9, "work");
+        TimelineTests.AddTag(database, TimelineTests.AddTimeline(database, "alice-master", alice.Id, "Computer", "Master"), 9, 10, "meeting");
         database.Insert("user_links", ("user_id", alice.Id), ("link", "a"));
         database.Insert("user_links", ("user_id", bob.Id), ("link", "b"));
 
@@ -84,12 +82,11 @@ public class UserServiceMailTests
 
         Assert.Same(alice, result);
         Assert.True((await users.GetAsync(alice.Id, None)).Locked);
+        Assert.Equal(["work"], Tags(database, global));
+        Assert.Equal(["meeting", "work"], Tags(database, archive));
         Assert.Equal([bob.Id], UserServiceTests.References(host));
         Assert.DoesNotContain(host.Get<ITimelineService>().Timelines, a => a.OwnerId == alice.Id);
-        var handedBack = host.Get<ITimelineService>().Timelines.Single(a => a.Id == bobs);
-        Assert.False(handedBack.IsPromoted);
-        Assert.Null(handedBack.TargetTimelineId);
-        Assert.Empty(database.Query("SELECT * FROM timeline_tags WHERE timeline_id = $id", _ => 1, ("$id", global)));
+        Assert.Equal(3, host.Get<ITimelineService>().Timelines.Length);
         Assert.Equal([bob.Id], database.Query("SELECT user_id FROM user_links", r => ServerDatabase.Get<int>(r, "user_id")));
     }
 
@@ -113,4 +110,7 @@ public class UserServiceMailTests
         host.Get<ServerDatabase>().Query("SELECT * FROM user_history WHERE user_id = $id",
             r => $"{ServerDatabase.Get<string>(r, "action_type")} {ServerDatabase.Get<string>(r, "performed_by")} {ServerDatabase.Get<string>(r, "action")}",
             ("$id", userId)).ToArray();
+
+    private static string[] Tags(ServerDatabase database, int timelineId) =>
+        database.Query("SELECT tags FROM timeline_tags WHERE timeline_id = $id ORDER BY tags", r => ServerDatabase.Get<string>(r, "tags"), ("$id", timelineId)).ToArray();
 }

@@ -121,7 +121,7 @@ public class UserServiceTests
     }
 
     [Fact]
-    public async Task Delete_MarksDeleted_RemovesWorkTimesTimelinesLeavesAndTeams_RemoveAllDeletedUserReferencesDoesTheSame()
+    public async Task Delete_MarksDeleted_RemovesWorkTimesTimelinesLeavesAndTeams_RemoveAllDeletedUserReferencesRemovesLeavesAndTeams()
     {
         using var host = TestHost.Create();
         var users = host.Get<UserService>();
@@ -132,12 +132,14 @@ public class UserServiceTests
         var team = PrimaryTeamTests.AddTeam(host.Get<ServerDatabase>(), "Sales", (alice.Id, null), (bob.Id, null), (carl.Id, null));
 
         await users.Delete(alice.Id, None);
+        var afterDelete = References(host);
         await host.Get<IUserDatabase>().SaveAsync(bob.Delete(), None);
         await users.RemoveAllDeletedUserReferences(None);
 
         var all = await host.Get<IUserDatabase>().GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, None);
         Assert.True(all.Single(a => a.Id == alice.Id).Deleted);
-        Assert.Equal([carl.Id], References(host));
+        Assert.Equal([bob.Id, carl.Id], afterDelete);
+        Assert.Equal([carl.Id], host.Get<ServerDatabase>().Query("SELECT user_id FROM leaves", r => ServerDatabase.Get<int>(r, "user_id")));
         Assert.Equal([carl.Id], host.Get<Oblatix.ManicTime.Shared.Teams.TeamDatabase>().Teams.Single(a => a.Id == team).Members.Select(a => a.UserId));
     }
 

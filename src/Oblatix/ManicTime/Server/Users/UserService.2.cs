@@ -150,9 +150,6 @@ namespace Oblatix.ManicTime.Server.Users
         {
             try
             {
-                await RemoveUserFromGlobalSettings(user.UserId, cancellationToken);
-                await RemoveUserFromTimelines(user.UserId, cancellationToken);
-
                 var leaveUser = _leaveService
                     .LeaveUsers.FirstOrDefault(u => u.UserId == user.UserId);
                 if (leaveUser is not null)

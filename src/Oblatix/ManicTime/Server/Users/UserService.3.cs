@@ -40,6 +40,10 @@ namespace Oblatix.ManicTime.Server.Users
 
                 await RemoveAllUserReferencesAsync(user, cancellationToken)
                     .ConfigureAwait(false);
+                await RemoveUserFromGlobalSettings(user.UserId, cancellationToken)
+                    .ConfigureAwait(false);
+                await RemoveUserFromTimelines(user.UserId, cancellationToken)
+                    .ConfigureAwait(false);
             }
         }
 
