@@ -60,17 +60,20 @@ public class SettingsPagesTests
     public async Task SetupPost_AnswersAttachment_CamelCaseWithoutNulls_ServerUrlFromRequest()
     {
         using var host = TestHost.CreateWeb();
+        host.AddUser("alice");
 
         var response = await host.Client.SendAsync(host.Request(HttpMethod.Post, "ui-api/setup"));
         var body = await response.Content.ReadAsStringAsync();
+        var refused = await host.Client.SendAsync(host.Request(HttpMethod.Post, "ui-api/setup", "alice", "user-secret"));
 
         Assert.Equal("attachment; filename=ManicTimeTrackerSettings.json", response.Content.Headers.ContentDisposition!.ToString());
         Assert.Equal(JObject.Parse($$"""{ "server": { "url": "{{host.WebHost.Url}}" }, "_override": "forbid" }"""), JObject.Parse(body));
         Assert.Contains("\n  \"server\"", body);
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
     }
 
     [Fact]
-    public async Task CheckUser_ValidNoUserInvalid_ForTheServersOwnUsers()
+    public async Task CheckUser_ValidNoUserInvalid_ForTheServersOwnUsers_RefusedWithoutSettingsRight()
     {
         using var host = TestHost.CreateWeb();
         var database = host.Get<IUserDatabase>();
@@ -78,10 +81,12 @@ public class SettingsPagesTests
         await database.SaveAsync(locked with { LockSecret = "x" }, CancellationToken.None);
         host.AddUser("Bob");
 
-        Assert.Equal("\"Valid\"", await Send(host, HttpMethod.Get, "ui-api/setup/checkUser?clientUsername=Bob"));
-        Assert.Equal("\"NoUser\"", await Send(host, HttpMethod.Get, "ui-api/setup/checkUser?clientUsername=locked"));
-        Assert.Equal("\"Invalid\"", await Send(host, HttpMethod.Get, "ui-api/setup/checkUser?clientUsername=nobody"));
-        Assert.Equal("\"Invalid\"", await Send(host, HttpMethod.Get, "ui-api/setup/checkUser?clientUsername="));
+        Assert.Equal("\"Valid\"", await Send(host, HttpMethod.Post, "ui-api/setup/checkUser?clientUsername=Bob"));
+        Assert.Equal("\"NoUser\"", await Send(host, HttpMethod.Post, "ui-api/setup/checkUser?clientUsername=locked"));
+        Assert.Equal("\"Invalid\"", await Send(host, HttpMethod.Post, "ui-api/setup/checkUser?clientUsername=nobody"));
+        Assert.Equal("\"Invalid\"", await Send(host, HttpMethod.Post, "ui-api/setup/checkUser?clientUsername="));
+        var refused = await host.Client.SendAsync(host.Request(HttpMethod.Post, "ui-api/setup/checkUser?clientUsername=Bob", "bob", "user-secret"));
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
     }
 
     [Fact]
@@ -89,7 +94,7 @@ public class SettingsPagesTests
     {
         using var host = TestHost.CreateWeb("""{ "authenticationType": "Windows", "deploymentContent": { "server": { "password": "p" } } }""");
 
-        var status = await Send(host, HttpMethod.Get, @"ui-api/setup/checkUser?clientUsername=DOMAIN\bob");
+        var status = await Send(host, HttpMethod.Post, @"ui-api/setup/checkUser?clientUsername=DOMAIN\bob");
 
         Assert.Equal("\"Invalid\"", status);
         Assert.Contains("Error checking Windows user bob", host.Log);

@@ -49,9 +49,10 @@ public class SetupController : Controller
     }
 
     [Authorize]
-    [HttpGet("checkUser")]
-    public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
+    [HttpPost("checkUser")]
+    public async Task<object> CheckUser(string clientUsername, [FromForm] string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.AdministerSettings);
         try
         {
             if (string.IsNullOrEmpty(clientUsername))
@@ -97,6 +98,7 @@ public class SetupController : Controller
     [HttpPost("")]
     public object Post(CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.AdministerSettings);
         Response.ContentType = MediaTypes.ApplicationJson;
         Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
