@@ -63,7 +63,7 @@ public class UserServiceMailTests
     }
 
     [Fact]
-    public async Task Deactivate_LocksUser_PromotesTimelinesIntoArchivesByTheRules_DeletesTimelinesReferencesAndLinks()
+    public async Task Deactivate_LocksUser_PromotesTimelinesIntoArchivesByTheRules_DeletesTimelinesReferencesAndLinks_FailsForUnknownUser()
     {
         using var host = TestHost.Create();
         var users = host.Get<UserService>();
@@ -88,6 +88,8 @@ public class UserServiceMailTests
         Assert.DoesNotContain(host.Get<ITimelineService>().Timelines, a => a.OwnerId == alice.Id);
         Assert.Equal(3, host.Get<ITimelineService>().Timelines.Length);
         Assert.Equal([bob.Id], database.Query("SELECT user_id FROM user_links", r => ServerDatabase.Get<int>(r, "user_id")));
+        var unknown = ServerUser.CreateNew(UserTypes.Windows, "S-9", "ghost", null, null, null, null, null, null, 0, null);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => users.DeactivateAsync(unknown, None));
     }
 
     [Fact]

@@ -15,13 +15,14 @@ public class UserServiceTests
     private static readonly CancellationToken None = CancellationToken.None;
 
     [Fact]
-    public async Task GetOrCreate_CreatesOnce_MatchesTypeAndKey_SavesNewUsername_ArchivesPastLimit_RefusesUnknownOwnUser()
+    public async Task GetOrCreate_CreatesOnce_MatchesTypeAndKey_SavesNewUsername_KeepsItWhenSourceHasNone_ArchivesPastLimit_RefusesUnknownOwnUser()
     {
         using var host = TestHost.Create();
         var users = host.Get<UserService>();
 
         var created = await users.GetOrCreateUserAsync(new WindowsUser("bob", "S-1-5-1"), None);
         var again = await users.GetOrCreateUsersAsync([new WindowsUser("robert", "S-1-5-1"), new WindowsUser("carl", "S-1-5-2")], None);
+        await users.GetOrCreateUserAsync(new WindowsUser(null, "S-1-5-1"), None);
 
         Assert.False(created.Existed);
         Assert.True(created.User.Archived);

@@ -161,7 +161,7 @@ namespace Oblatix.ManicTime.Server.Users
                     .Where(al => al.UserId == user.UserId).Select(a => a.Id).ToHashSet();
                 var anualLeaveRemoved = await _annualLeaveDatabase.RemoveByIdsAsync(anualLeavesIds);
 
-                bool teamReferenceRemoved = false;
+                bool teamReferenceRemoved = !_teamDatabase.Teams.Any(team => team.Members.Any(m => m.UserId == user.UserId));
                 foreach (var team in _teamDatabase.Teams.ToArray())
                 {
                     if (team.Members.Any(m => m.UserId == user.UserId))
@@ -195,7 +195,7 @@ namespace Oblatix.ManicTime.Server.Users
                 {
                     // do nothing
                 }
-                else if (leaveUser is null)
+                else if (_leaveService.LeaveUsers.Any(u => u.UserId == user.UserId))
                 {
                     this.logger.LogError("Error occured while remving user references from leaveService");   
                 }
@@ -283,6 +283,7 @@ namespace Oblatix.ManicTime.Server.Users
             catch (Exception e)
             {
                 this.logger.LogError(e, e.Message);
+                throw;
             }
 
             return serverUser;

@@ -55,7 +55,7 @@ public partial class UserService : IUserService
         
         // if the user request contains a username, check if it is different from the one stored in the database
         // if it is, update the user to the new username
-        if (user.Username != (userSource.Username ?? ""))
+        if (!string.IsNullOrEmpty(userSource.Username) && user.Username != userSource.Username)
             user = await this._userDatabase.SaveAsync(
                 user.Update(userSource.Username ?? "", user.Name, user.UserKey, null), cancellationToken).ConfigureAwait(false);
 
